@@ -5,6 +5,7 @@ namespace Microsoft.Office.InfoPath
 	using System;
 	using System.IO;
 	using System.Text;
+	using System.Text.RegularExpressions;
 	using System.Xml;
 	using System.Xml.XPath;
 
@@ -88,7 +89,10 @@ namespace Microsoft.Office.InfoPath
 				case "show":
 					DataSource source = (argument == "" || argument.StartsWith("/")) ? form.MainDataSource : form.DataSources[arguments[0]];
 					string xpath = argument.StartsWith("/") ? argument : ((rest == "") ? "/*" : rest);
-					output = Program.Select(source, form, xpath).OuterXml;
+					foreach (XPathNavigator node in source.CreateNavigator().Select(xpath, form.NamespaceManager))
+					{
+						output += ((output == "") ? "" : Environment.NewLine) + node.OuterXml;
+					}
 					break;
 				case "save":
 					form.MainDataSource.Document.Save(argument);
@@ -113,7 +117,7 @@ namespace Microsoft.Office.InfoPath
 			return node;
 		}
 
-		// Inserts a copy of the sample data's node at the XPath after the last node there, or into its parent.
+		// Inserts a copy of the sample data's node at the XPath (less its predicates) after the last node there, or into its parent.
 		private static void Insert(XmlForm form, string xpath)
 		{
 			XmlDocument sampleData = new XmlDocument();
@@ -121,7 +125,7 @@ namespace Microsoft.Office.InfoPath
 			{
 				sampleData.Load(stream);
 			}
-			XmlNode sample = sampleData.SelectSingleNode(xpath, form.NamespaceManager);
+			XmlNode sample = sampleData.SelectSingleNode(Regex.Replace(xpath, @"\[[^\]]*\]", ""), form.NamespaceManager);
 			if (sample == null)
 			{
 				throw new ArgumentException("No sample data at " + xpath);

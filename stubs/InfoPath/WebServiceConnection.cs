@@ -41,19 +41,23 @@ namespace Microsoft.Office.InfoPath
 			request.ContentType = "text/xml; charset=utf-8";
 			request.Headers.Add("SOAPAction", "\"" + method.NamespaceURI + method.LocalName + "\"");
 			byte[] body = Encoding.UTF8.GetBytes("<soap:Envelope xmlns:soap=\"" + WebServiceConnection.SoapNamespace + "\"><soap:Body>" + method.OuterXml + "</soap:Body></soap:Envelope>");
-			using (Stream stream = request.GetRequestStream())
-			{
-				stream.Write(body, 0, body.Length);
-			}
 
 			XmlDocument answer = new XmlDocument();
 			HttpWebResponse response;
 			try
 			{
+				using (Stream stream = request.GetRequestStream())
+				{
+					stream.Write(body, 0, body.Length);
+				}
 				response = (HttpWebResponse)request.GetResponse();
 			}
-			catch (WebException failure) when (failure.Response != null)
+			catch (WebException failure)
 			{
+				if (failure.Response == null)
+				{
+					throw new WebException(this.ServiceUrl + ": " + failure.Message, failure);
+				}
 				response = (HttpWebResponse)failure.Response;
 			}
 			using (response)
