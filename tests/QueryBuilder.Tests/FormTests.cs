@@ -6,6 +6,7 @@ namespace PritaVan.Tests
 	using System.Diagnostics;
 	using System.IO;
 	using System.Linq;
+	using System.Text;
 	using Xunit;
 
 	/// <summary>The jobs that need no schema service, each through the host's commands</summary>
@@ -236,6 +237,19 @@ namespace PritaVan.Tests
 				Assert.Contains("<entity id=\"./@my:version\" type=\"-101\"><description>my:version</description><oncontextmenu /><image>attribute.gif</image>", tree);
 				Assert.Contains("<entity id=\"my:order\" type=\"-101\"><description>my:order</description><oncontextmenu /><image>folder.small.gif</image><imageOpen>folder.up.gif</imageOpen><contents><entity id=\"my:city\"", tree);
 			}
+
+			// an attachment that keeps the folder it came from in its name is still saved in the temp folder
+			string xsn = FormTests.MakeXsn();
+			string elsewhere = Path.Combine(Path.GetDirectoryName(xsn), "elsewhere");
+			Directory.CreateDirectory(elsewhere);
+			using (FormSession form = new FormSession())
+			{
+				form.Run("set /my:QueryBuilder/my:FormTemplate " + FormTests.Attachment(xsn, Path.Combine(elsewhere, "orders.xsn")));
+
+				Assert.Empty(form.Messages);
+				Assert.Contains("<description>my:city</description>", form.Value("FormLogic", "/FormLogic/TaskPane/XsnSchemaDescription"));
+				Assert.Empty(Directory.GetFiles(elsewhere));
+			}
 		}
 
 		[Fact]
@@ -322,6 +336,22 @@ namespace PritaVan.Tests
 			gcab.UseShellExecute = false;
 			Process.Start(gcab).WaitForExit();
 			return xsn;
+		}
+
+		private static string Attachment(string file, string name)
+		{
+			byte[] content = File.ReadAllBytes(file);
+			using (MemoryStream attachment = new MemoryStream())
+			using (BinaryWriter writer = new BinaryWriter(attachment))
+			{
+				foreach (uint field in new uint[] { 0x414649C7, 20, 1, 0, (uint)content.Length, (uint)name.Length + 1 })
+				{
+					writer.Write(field);
+				}
+				writer.Write(Encoding.Unicode.GetBytes(name + "\0"));
+				writer.Write(content);
+				return Convert.ToBase64String(attachment.ToArray());
+			}
 		}
 		#endregion
 	}

@@ -27,7 +27,7 @@ namespace PritaVan
 				int fileNameLength = (int)reader.ReadUInt32();
 				string fileName = Encoding.Unicode.GetString(reader.ReadBytes(fileNameLength * 2)).TrimEnd('\0');
 
-				string filePath = Path.GetFullPath(Path.Combine(folderPath, fileName));
+				string filePath = Path.GetFullPath(Path.Combine(folderPath, Path.GetFileName(fileName)));
 				File.WriteAllBytes(filePath, reader.ReadBytes(fileSize));
 				return filePath;
 			}
