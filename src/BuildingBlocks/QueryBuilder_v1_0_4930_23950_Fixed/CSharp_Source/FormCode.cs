@@ -1238,7 +1238,7 @@ namespace PritaVan
 		private string SaveAttachmentToFile(XPathNavigator attachment)
 		{
 
-			Baes64Decoder dcd = new Baes64Decoder(attachment.ToString());
+			Base64Decoder dcd = new Base64Decoder(attachment.ToString());
 			
 			// Use the Temp directory within the current user profile
 			string localTempPath = Path.GetTempPath();

@@ -7,12 +7,12 @@ namespace PritaVan
 	/// <summary>Decodes an InfoPath file attachment: base64 of a header of six little-endian uint32
 	/// (signature, header size, version, reserved, file size, file name length including its NUL),
 	/// the file name in UTF-16LE with its NUL, then the file's bytes</summary>
-	public class Baes64Decoder
+	public class Base64Decoder
 	{
 		private byte[] attachment;
 
 		/// <summary>Takes the attachment as the form holds it</summary>
-		public Baes64Decoder(string base64)
+		public Base64Decoder(string base64)
 		{
 			this.attachment = Convert.FromBase64String(base64);
 		}
