@@ -453,8 +453,8 @@ namespace PritaVan
 
 		private void HandleXsnSchemaDoubleClick(string newValue)
 		{
-			char[] delimitter = { '|' };
-			string[] strings = newValue.Split(delimitter);
+			char[] delimiter = { '|' };
+			string[] strings = newValue.Split(delimiter);
 			string type = strings[0].ToString(); 
 			string nodeValue = strings[4].ToString();
 
@@ -475,8 +475,8 @@ namespace PritaVan
 				else type = nodeXPath;
 			}
 
-			string nodeXPath1 = "{" + strings[0] + "}";
-			this.SetNodeValue(g_CurrentNodeMapInfoNode, "my:Value", nodeXPath1);
+			string fieldPlaceholder = "{" + strings[0] + "}";
+			this.SetNodeValue(g_CurrentNodeMapInfoNode, "my:Value", fieldPlaceholder);
 			nodeXPath = string.Format("\", xdXDocument:get-DOM()/{0} ,\"", nodeXPath);
 			this.SetNodeValue(g_CurrentNodeMapInfoNode, "my:Value/@my:type", nodeXPath);
 
@@ -914,13 +914,13 @@ namespace PritaVan
 						columnString += "</values>";
 						break;
 					default:
-						string valueValue = this.GetNodeValue(compareOpNode, "my:Value/@my:type");
-						if (valueValue == "column")
+						string valueType = this.GetNodeValue(compareOpNode, "my:Value/@my:type");
+						if (valueType == "column")
 						{
 							columnString += string.Format("<column name='{0}'/>", this.GetNodeValue(compareOpNode, "my:Value"));
 						}
 						// If this is an xsn function return empty string right away as this is not valid XPath. If not, simply display the desired value
-						else if (valueValue.StartsWith("\""))
+						else if (valueType.StartsWith("\""))
 						{
 							columnString = "";
 						}
@@ -1016,15 +1016,15 @@ namespace PritaVan
 						columnString += "</values>";
 						break;
 					default:
-						string valueValue = GetNodeValue(compareOpNode, "my:Value/@my:type");
-						if (valueValue == "column")
+						string valueType = GetNodeValue(compareOpNode, "my:Value/@my:type");
+						if (valueType == "column")
 						{
 							columnString += string.Format("<column name='{0}'/>", this.GetNodeValue(compareOpNode, "my:Value"));
 						}
 						// If this is an xsn function, display it
-						else if (valueValue.StartsWith("\""))
+						else if (valueType.StartsWith("\""))
 						{
-							columnString += string.Format("<value>{0}</value>", valueValue);
+							columnString += string.Format("<value>{0}</value>", valueType);
 							isConcat = true;
 						}
 						else
@@ -1123,22 +1123,22 @@ namespace PritaVan
 						columnString += "</values>";
 						break;
 					default:
-						string valueValue = GetNodeValue(compareOpNode, "my:Value/@my:type");
-						if (valueValue == "column")
+						string valueType = GetNodeValue(compareOpNode, "my:Value/@my:type");
+						if (valueType == "column")
 						{
 							columnString += string.Format("<column name='{0}'/>", this.GetNodeValue(compareOpNode, "my:Value"));
 						}
 						// Handle concat and non concat directly, if we see a {number} extract its variable
 						else
 						{
-							if (valueValue.StartsWith("\""))
+							if (valueType.StartsWith("\""))
 							{
 								columnString += string.Format("<value>{{{0}}}</value>", variableCount++);
 
 								// Find function content
-								int subString1 = valueValue.LastIndexOf(":") + 1;
-								int subString2 = valueValue.IndexOf(" ,") - subString1;
-								variables += ", " + valueValue.Substring(subString1, subString2); ;
+								int variableStart = valueType.LastIndexOf(":") + 1;
+								int variableLength = valueType.IndexOf(" ,") - variableStart;
+								variables += ", " + valueType.Substring(variableStart, variableLength); ;
 
 								}
 							else
@@ -1285,12 +1285,12 @@ namespace PritaVan
 				XmlDocument docSampleData = new XmlDocument();
 				docSampleData.LoadXml(sampleDataXml);
 				
-				string DOMaa  = docSampleData.DocumentElement.OuterXml;
+				string rootXml  = docSampleData.DocumentElement.OuterXml;
 				
-				int index1  = DOMaa.LastIndexOf("</");
-				int index2  = DOMaa.LastIndexOf(">");
+				int index1  = rootXml.LastIndexOf("</");
+				int index2  = rootXml.LastIndexOf(">");
 				
-				string readText111 = DOMaa.Substring(index1 + 2, index2 - index1 - 2); 
+				string rootName = rootXml.Substring(index1 + 2, index2 - index1 - 2); 
 				XmlDocument docParent = new XmlDocument();
 				docParent.LoadXml("<tree/>");
 				XmlNode parent = docParent.DocumentElement;
@@ -1299,7 +1299,7 @@ namespace PritaVan
 				XmlNode folder = docParent.CreateElement("entity");
 				
 				XmlAttribute id = docParent.CreateAttribute("id");
-				id.Value = "/" + readText111;
+				id.Value = "/" + rootName;
 				
 				folder.Attributes.Append(id);
 
@@ -1308,7 +1308,7 @@ namespace PritaVan
 				folder.Attributes.Append(type);
 
 				XmlNode folderName = docParent.CreateElement("description");
-				folderName.InnerText = readText111;
+				folderName.InnerText = rootName;
 				folder.AppendChild(folderName);
 
 				XmlNode contextMenu = docParent.CreateElement("oncontextmenu");
