@@ -170,7 +170,7 @@ namespace PritaVan
 
 			domLocalization = DataSources["Localization"].CreateNavigator();
 			domDescribeDatabaseSchema = DataSources["DescribeDatabaseSchema"].CreateNavigator();
-			domDescribeSchemaFromName = DataSources["DescribeDatabaseSchemaFromDatabaseName"].CreateNavigator();
+			domDescribeSchemaFromName = DataSources[FormCode.c_DescribeDatabaseSchemaByName].CreateNavigator();
 
 			this.DetermineWebServiceUrl();
 
@@ -329,11 +329,11 @@ namespace PritaVan
 				switch (this.g_NodeTypeBeingSelected)
 				{
 					case NodeValueType.DatabaseValueColumn:
-						this.SetNodeValue(this.g_CurrentNodeMapInfoNode, "my:Value", e.NewValue.ToString().Split('|')[0]); // Take only what's before any "|"
+						this.SetNodeValue(this.g_CurrentNodeMapInfoNode, "my:Value", e.NewValue.Split('|')[0]); // Take only what's before any "|"
 						this.SetNodeValue(this.g_CurrentNodeMapInfoNode, "my:Value/@my:type", "column");
 						break;
 					case NodeValueType.DatabaseColumn:
-						this.SetNodeValue(this.g_CurrentNodeMapInfoNode, "my:Column", e.NewValue.ToString().Split('|')[0]); // Take only what's before any "|"
+						this.SetNodeValue(this.g_CurrentNodeMapInfoNode, "my:Column", e.NewValue.Split('|')[0]); // Take only what's before any "|"
 						break;
 					case NodeValueType.DatabaseTable:
 						this.SetNodeValue(this.g_CurrentNodeMapInfoNode, e.NewValue.Split('|')[0]); // Take only what's before any "|"						
@@ -343,7 +343,7 @@ namespace PritaVan
 			else
 			{
 				// XSN DATASOURCE
-				HandleXsnSchemaDoubleClick(e.NewValue.ToString());
+				HandleXsnSchemaDoubleClick(e.NewValue);
 			}
 
 			this.CloseTaskPane();
@@ -455,8 +455,8 @@ namespace PritaVan
 		{
 			char[] delimiter = { '|' };
 			string[] strings = newValue.Split(delimiter);
-			string type = strings[0].ToString(); 
-			string nodeValue = strings[4].ToString();
+			string type = strings[0]; 
+			string nodeValue = strings[4];
 
 			string[] nodeValuearr = nodeValue.Split("/".ToCharArray());
 			nodeValue = nodeValuearr[nodeValuearr.Length - 1];
@@ -1138,7 +1138,7 @@ namespace PritaVan
 								// Find function content
 								int variableStart = valueType.LastIndexOf(":") + 1;
 								int variableLength = valueType.IndexOf(" ,") - variableStart;
-								variables += ", " + valueType.Substring(variableStart, variableLength); ;
+								variables += ", " + valueType.Substring(variableStart, variableLength);
 
 								}
 							else
@@ -1629,10 +1629,8 @@ namespace PritaVan
 			}
 
 			// Modify the description on the fly to keep displayed description and stored description in sync
-			foreach (XPathNavigator xnavAmbiguousColumn in xnavsAmbiguousColumnNames)
+			foreach (XPathNavigator xnavAmbiguousColumnName in xnavsAmbiguousColumnNames)
 			{
-				XPathNavigator xnavAmbiguousColumnName = xnavAmbiguousColumn;
-
 				// Change the display value to "name (table)"
 				xnavAmbiguousColumnName.SetValue(
 					string.Format("{0} ({1})", 
@@ -2464,7 +2462,7 @@ namespace PritaVan
 		/// <param name="State">Disable or Enable AutoUpdate for the current view.</param>
 		public void SetAutoUpdate(AutoUpdate State)
 		{
-			if ((object)this != null)
+			if (this != null)
 			{
 				if (State == AutoUpdate.Enabled)
 					CurrentView.EnableAutoUpdate();
@@ -2517,7 +2515,7 @@ namespace PritaVan
 		#region GetNodeFromSampleData
 		public XPathNavigator GetNodeFromSampleData(string XPath)
 		{
-			XPathNavigator Node = (XPathNavigator)this.GetNode(this.GetSampleDataDom().CreateNavigator(), XPath);
+			XPathNavigator Node = this.GetNode(this.GetSampleDataDom().CreateNavigator(), XPath);
 			if (Node == null || !Node.IsNode)
 				return null;
 			else
@@ -2560,7 +2558,7 @@ namespace PritaVan
 
 			Uri uri = new Uri(documentUri, fileName);
 
-			fileName = uri.AbsolutePath.ToString().Replace("&", "_");
+			fileName = uri.AbsolutePath.Replace("&", "_");
 
 			return fileName.Substring(fileName.LastIndexOf('/') + 1);
 		}
@@ -2574,7 +2572,7 @@ namespace PritaVan
 			Uri documentUri = this.Template.Uri;
 
 			Uri uri = new Uri(documentUri, fileName);
-			fileName = uri.AbsolutePath.ToString().Replace("&", "_");
+			fileName = uri.AbsolutePath.Replace("&", "_");
 			return fileName;
 		}
 		#endregion
@@ -2637,7 +2635,7 @@ namespace PritaVan
 		{
 			Uri absoluteUri = new Uri(Application.ActiveWindow.XmlForm.Uri);
 			Uri rootUri = new Uri(this.GetRootFolder());
-			return rootUri.MakeRelativeUri(absoluteUri).ToString();;
+			return rootUri.MakeRelativeUri(absoluteUri).ToString();
 		}
 		#endregion
 
