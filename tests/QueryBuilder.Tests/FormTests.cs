@@ -9,7 +9,7 @@ namespace PritaVan.Tests
 	using System.Text;
 	using Xunit;
 
-	/// <summary>The jobs that need no schema service, each through the host's commands</summary>
+	/// <summary>What the form does without a schema service, each through the host's commands</summary>
 	public class FormTests
 	{
 		private const string Title = "Query Builder: ";

@@ -3,7 +3,7 @@ namespace PritaVan.Tests
 	using System.IO;
 	using Xunit;
 
-	/// <summary>The jobs that ask the schema web services, through the host and the running QueryService
+	/// <summary>What the form does with the schema web services, through the host and the running QueryService
 	/// (stubs/QueryService/start: MariaDB on 127.0.0.1:3307 with sample.sql, the service on 127.0.0.1:8087)</summary>
 	public class ServiceTests
 	{
