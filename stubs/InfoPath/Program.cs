@@ -71,7 +71,7 @@ namespace Microsoft.Office.InfoPath
 					Program.Select(form.MainDataSource, form, argument).DeleteSelf();
 					break;
 				case "attach":
-					Program.Select(form.MainDataSource, form, arguments[0]).SetValue(Program.EncodeAttachment(rest));
+					Program.Select(form.MainDataSource, form, arguments[0]).SetValue(Program.EncodeAttachment(rest, Path.GetFileName(rest)));
 					break;
 				case "click":
 					form.EventManager.ControlEvents.Click(arguments[0], Program.Select(form.MainDataSource, form, (rest == "") ? "/*" : rest));
@@ -149,12 +149,13 @@ namespace Microsoft.Office.InfoPath
 			}
 		}
 
-		// InfoPath's file attachment: a header of six little-endian uint32 (signature, header size, version, reserved,
-		// file size, file name length with its NUL), the file name in UTF-16LE with its NUL, then the file's bytes.
-		private static string EncodeAttachment(string file)
+		/// <summary>The file as InfoPath attaches it under the name given: a header of six little-endian uint32 (signature,
+		/// header size, version, reserved, file size, file name length with its NUL), the file name in UTF-16LE with its NUL,
+		/// then the file's bytes.</summary>
+		public static string EncodeAttachment(string file, string fileName)
 		{
 			byte[] content = File.ReadAllBytes(file);
-			string name = Path.GetFileName(file) + "\0";
+			string name = fileName + "\0";
 			using (MemoryStream attachment = new MemoryStream())
 			using (BinaryWriter writer = new BinaryWriter(attachment))
 			{

@@ -6,7 +6,7 @@ namespace PritaVan.Tests
 	using System.Diagnostics;
 	using System.IO;
 	using System.Linq;
-	using System.Text;
+	using Microsoft.Office.InfoPath;
 	using Xunit;
 
 	/// <summary>What the form does without a schema service, each through the host's commands</summary>
@@ -244,7 +244,7 @@ namespace PritaVan.Tests
 			Directory.CreateDirectory(elsewhere);
 			using (FormSession form = new FormSession())
 			{
-				form.Run("set /my:QueryBuilder/my:FormTemplate " + FormTests.Attachment(xsn, Path.Combine(elsewhere, "orders.xsn")));
+				form.Run("set /my:QueryBuilder/my:FormTemplate " + Program.EncodeAttachment(xsn, Path.Combine(elsewhere, "orders.xsn")));
 
 				Assert.Empty(form.Messages);
 				Assert.Contains("<description>my:city</description>", form.Value("FormLogic", "/FormLogic/TaskPane/XsnSchemaDescription"));
@@ -336,22 +336,6 @@ namespace PritaVan.Tests
 			gcab.UseShellExecute = false;
 			Process.Start(gcab).WaitForExit();
 			return xsn;
-		}
-
-		private static string Attachment(string file, string name)
-		{
-			byte[] content = File.ReadAllBytes(file);
-			using (MemoryStream attachment = new MemoryStream())
-			using (BinaryWriter writer = new BinaryWriter(attachment))
-			{
-				foreach (uint field in new uint[] { 0x414649C7, 20, 1, 0, (uint)content.Length, (uint)name.Length + 1 })
-				{
-					writer.Write(field);
-				}
-				writer.Write(Encoding.Unicode.GetBytes(name + "\0"));
-				writer.Write(content);
-				return Convert.ToBase64String(attachment.ToArray());
-			}
 		}
 		#endregion
 	}
