@@ -26,11 +26,13 @@ namespace PritaVan.Tests
 		{
 			using (FormSession form = new FormSession())
 			{
-				form.Run("click CTRL231");
+				Assert.Equal("", form.Run("click CTRL231"));
 				Assert.Equal(Title + "Could not determine the database schema: The web service's address is not set.", form.Messages.Last());
 
-				form.Run("set " + WebService + "/my:UrlPrefix http://127.0.0.1:1");
 				form.Run("set " + WebService + "/my:Name qb");
+				form.Run("set " + WebService + "/my:UrlPrefix 127.0.0.1:1");
+				Assert.StartsWith(Title + "Could not determine the database schema: Invalid URI", form.Messages.Last());
+				form.Run("set " + WebService + "/my:UrlPrefix http://127.0.0.1:1");
 				form.Run("click CTRL231");
 				Assert.StartsWith(Title + "Could not determine the database schema: http://127.0.0.1:1/qb/QueryDB.asmx: ", form.Messages.Last());
 
@@ -184,13 +186,15 @@ namespace PritaVan.Tests
 				form.Run("set " + compareOp + "[2]/my:Value Paris");
 				form.Run("insert " + compareOp + "[2]/my:Value");
 				form.Run("set " + compareOp + "[2]/my:Value[2] Rome");
+				form.Run("insert " + compareOp + "[2]/my:Value[2]");
+				form.Run("set " + compareOp + "[2]/my:Value[3] Bath & Wells");
 				form.Run("insert " + compareOp);
 				form.Run("set " + compareOp + "[3]/my:Column phone");
 				form.Run("set " + compareOp + "[3]/my:Operation null");
 				form.Run("click btnBuildQueryString");
 
 				string filter = "<filter><or><eq><column name='city'/><column name='shipCity'/></eq>"
-					+ "<in><column name='city'/><values><value>Paris</value><value>Rome</value></values></in>"
+					+ "<in><column name='city'/><values><value>Paris</value><value>Rome</value><value>Bath &amp; Wells</value></values></in>"
 					+ "<eq><column name='phone'/><value nil='true'/></eq></or></filter>";
 				string query = "<query table='customers' maxrows='10' distinct='true'><columns><column name='name'/></columns>" + filter + "<sort><column name='name' order='desc'/></sort></query>";
 				Assert.Equal("<query table='customers' maxrows='2' getSample='true'><columns><column name='name'/></columns><sort><column name='name' order='desc'/></sort></query>", form.Value(Results + "/my:QueryStringForSampleDataConnection"));

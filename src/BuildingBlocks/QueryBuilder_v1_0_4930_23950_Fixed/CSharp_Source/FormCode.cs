@@ -242,8 +242,14 @@ namespace PritaVan
 					this.g_DatabaseSchemaDescriptionIsUpToDate = false;
 				}
 			}
-			catch
+			catch (Exception serviceUrlFailureExp)
 			{
+				this.g_DatabaseSchemaDescriptionIsUpToDate = false;
+				MessageBox.Show(
+					this.GetLocalizedString("/Localization/Language/Code/Messages/CouldNotDetermineDbSchema")
+					+ serviceUrlFailureExp.Message,
+					this.GetLocalizedString("/Localization/Language/View/Banner/FormTitle"),
+					MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			}
 		}
 
@@ -778,7 +784,7 @@ namespace PritaVan
 			this.g_CurrentNodeMapIsDatabase = true;
 			this.g_NodeTypeBeingSelected = NodeValueType.DatabaseTable;
 
-			this.UpdateDatabaseSchemaIfNecessary();
+			if (!this.UpdateDatabaseSchemaIfNecessary()) return;
 
 			this.ShowTree("DB");
 		}
@@ -909,7 +915,7 @@ namespace PritaVan
 						columnString += "<values>";
 						foreach (XPathNavigator valueNode in GetNodes(compareOpNode, "my:Value"))
 						{
-							columnString += string.Format("<value>{0}</value>", GetNodeValue(valueNode));
+							columnString += string.Format("<value>{0}</value>", System.Security.SecurityElement.Escape(GetNodeValue(valueNode)));
 						}
 						columnString += "</values>";
 						break;
@@ -926,7 +932,7 @@ namespace PritaVan
 						}
 						else
 						{
-							columnString += string.Format("<value>{0}</value>", this.GetNodeValue(compareOpNode, "my:Value"));
+							columnString += string.Format("<value>{0}</value>", System.Security.SecurityElement.Escape(this.GetNodeValue(compareOpNode, "my:Value")));
 						}
 						break;
 				}
@@ -1011,7 +1017,7 @@ namespace PritaVan
 						columnString += "<values>";
 						foreach (XPathNavigator valueNode in GetNodes(compareOpNode, "my:Value"))
 						{
-							columnString += string.Format("<value>{0}</value>", GetNodeValue(valueNode));
+							columnString += string.Format("<value>{0}</value>", System.Security.SecurityElement.Escape(GetNodeValue(valueNode)));
 						}
 						columnString += "</values>";
 						break;
@@ -1029,7 +1035,7 @@ namespace PritaVan
 						}
 						else
 						{
-							columnString += string.Format("<value>{0}</value>", this.GetNodeValue(compareOpNode, "my:Value"));
+							columnString += string.Format("<value>{0}</value>", System.Security.SecurityElement.Escape(this.GetNodeValue(compareOpNode, "my:Value")));
 						}
 
 
@@ -1118,7 +1124,7 @@ namespace PritaVan
 						columnString += "<values>";
 						foreach (XPathNavigator valueNode in GetNodes(compareOpNode, "my:Value"))
 						{
-							columnString += string.Format("<value>{0}</value>", GetNodeValue(valueNode));
+							columnString += string.Format("<value>{0}</value>", System.Security.SecurityElement.Escape(GetNodeValue(valueNode)));
 						}
 						columnString += "</values>";
 						break;
@@ -1144,7 +1150,7 @@ namespace PritaVan
 							else
 								{
 
-								columnString += string.Format("<value>{0}</value>", this.GetNodeValue(compareOpNode, "my:Value"));
+								columnString += string.Format("<value>{0}</value>", System.Security.SecurityElement.Escape(this.GetNodeValue(compareOpNode, "my:Value")));
 							}
 						}
 						break;
@@ -1583,7 +1589,7 @@ namespace PritaVan
 					// Read schema from datasource
 					description = this.GetNode(webserviceQueryFields, "/dfs:myFields/dfs:dataFields/tns:DescribeListSchemaResponse/tns:DescribeListSchemaResult/database");
 
-					DifferentiateAmbiguousColumns(description);
+					if (description != null) DifferentiateAmbiguousColumns(description);
 				}
 				
 				if (description == null)
@@ -2503,10 +2509,12 @@ namespace PritaVan
 		{
 			if (this.SampleDataDom == null)
 			{
-				Stream tmpStream = this.Template.OpenFileFromPackage("SampleData.xml");
-				XmlDocument xdSampleData = new XmlDocument();
-				xdSampleData.Load(tmpStream);
-				this.SampleDataDom = xdSampleData.CreateNavigator();
+				using (Stream tmpStream = this.Template.OpenFileFromPackage("SampleData.xml"))
+				{
+					XmlDocument xdSampleData = new XmlDocument();
+					xdSampleData.Load(tmpStream);
+					this.SampleDataDom = xdSampleData.CreateNavigator();
+				}
 			}
 			return this.SampleDataDom;
 		}
@@ -2618,7 +2626,7 @@ namespace PritaVan
 			{
 				if (input[i] < 33 /* Shifted ascii range for char to byte cast in the following line */)
 				{
-					sb.AppendFormat("%{0,2:x}", (int)input[i]);
+					sb.AppendFormat("%{0:x2}", (int)input[i]);
 				}
 				else
 				{
